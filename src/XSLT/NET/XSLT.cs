@@ -146,6 +146,10 @@ namespace XSLT.NET
 							throw new Exception(String.Format("{0} ({1},{2}): {3}", xsl, xsltEx.LineNumber, xsltEx.LinePosition, xsltEx.Message));
 						}
 					}
+					finally
+					{
+						xslReader.Close();
+					}
 
 					// Transform result
 					XmlWriter writer = null;
@@ -153,7 +157,12 @@ namespace XSLT.NET
 					{
 						// FileMode.Create truncates an existing output file.
 						FileStream fileOutput = new FileStream(result, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-						writer = XmlWriter.Create(fileOutput);
+						XmlWriterSettings writerSettings = new XmlWriterSettings();
+						// Closing the writer closes the file too, and adds no end tags that a failed
+						// transformation left open.
+						writerSettings.CloseOutput = true;
+						writerSettings.WriteEndDocumentOnClose = false;
+						writer = XmlWriter.Create(fileOutput, writerSettings);
 					}
 					catch (Exception ex)
 					{
@@ -167,6 +176,11 @@ namespace XSLT.NET
 					catch (XsltException xsltEx)
 					{
 						throw new Exception(String.Format("{0} ({1},{2}): {3}", xsl, xsltEx.LineNumber, xsltEx.LinePosition, xsltEx.Message));
+					}
+					finally
+					{
+						writer.Close();
+						xmlReader.Close();
 					}
 				}
 				catch (Exception ex)
