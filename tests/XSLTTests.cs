@@ -14,6 +14,8 @@ namespace XSLT.NET.Tests
 
 		private readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
+		private int exitCode;
+
 		public XSLTTests()
 		{
 			foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data")))
@@ -34,6 +36,7 @@ namespace XSLT.NET.Tests
 			{
 				string error = process.StandardError.ReadToEnd();
 				process.WaitForExit();
+				exitCode = process.ExitCode;
 				return error.TrimEnd();
 			}
 		}
@@ -51,6 +54,7 @@ namespace XSLT.NET.Tests
 		public void Usage_GoesToStandardErrorAndWritesNothing(params string[] args)
 		{
 			Assert.Contains("xslt.net.exe -xml xmlFile -xsl xslFile -out resultFile [param=value...]", Run(args));
+			Assert.Equal(1, exitCode);
 			Assert.False(File.Exists(Path.Combine(dir, "out.xml")));
 		}
 
@@ -60,6 +64,7 @@ namespace XSLT.NET.Tests
 			File.WriteAllText(Path.Combine(dir, "out.xml"), new string('x', 500));
 
 			Assert.Equal("", Run("-xml", "example.xml", "-xsl", "example.xsl", "-out", "out.xml"));
+			Assert.Equal(0, exitCode);
 			Assert.Equal(Declaration + "<catalog title=\"Books\" count=\"2\" />", Result());
 		}
 
@@ -110,6 +115,7 @@ namespace XSLT.NET.Tests
 			string result = Path.Combine(dir, "no", "out.xml");
 			Assert.Equal("Can't create output file " + result + ". The following error has occured: Could not find a part of the path \"" + result + "\".", Run("-xml", "example.xml", "-xsl", "example.xsl", "-out", "no/out.xml"));
 			Assert.Equal("Could not find file \"" + Path.Combine(dir, "missing.xsl") + "\"", Run("-xml", "example.xml", "-xsl", "missing.xsl", "-out", "out.xml"));
+			Assert.Equal(1, exitCode);
 			Assert.Equal("The 'b' start tag on line 1 position 5 does not match the end tag of 'a'. Line 1, position 9.", Run("-xml", "broken.xml", "-xsl", "example.xsl", "-out", "out.xml"));
 		}
 	}

@@ -48,6 +48,7 @@ namespace XSLT.NET
 				Console.Error.WriteLine(" -out\tThe result XML file.");
 				Console.Error.WriteLine("\nExample:");
 				Console.Error.WriteLine(" xslt.net -xml \"C:\\Test.xml\" -xsl \"C:\\Test.xsl\" -out \"C:\\Result.xml\"\n");
+				Environment.ExitCode = 1;
 			}
 			else
 			{
@@ -185,8 +186,10 @@ namespace XSLT.NET
 				}
 				catch (Exception ex)
 				{
-					// Every failure ends here; only the message is printed, not the stack trace.
+					// Every failure ends here; only the message is printed, not the stack trace,
+					// and the exit code tells the caller that the run failed.
 					Console.Error.WriteLine(ex.Message);
+					Environment.ExitCode = 1;
 				}
 			}
 		}
